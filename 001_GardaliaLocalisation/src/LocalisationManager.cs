@@ -16,7 +16,7 @@ namespace Gardalia.Localisation
 
         public string GetString(string PropertyName)
         {
-            return GetString("Gardalia.Client", PropertyName, PropertyName);
+            return GetString("Client", PropertyName, PropertyName);
         }
 
         public string GetString(string SolutionName, string PropertyName, string DefaultValue)
@@ -82,8 +82,7 @@ namespace Gardalia.Localisation
 
         public object GetObject(string PropertyName)
         {
-            // This overload defaults to "Client", while GetString(string) defaults to
-            // "Gardalia.Client". Each builds its own resource base name.
+            // This overload defaults to "Client", as GetString(string) does.
             return GetObject("Client", PropertyName);
         }
 
