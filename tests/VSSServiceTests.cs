@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net.Sockets;
+using System.Threading;
 using VSSService;
 using Xunit;
 
@@ -24,8 +25,9 @@ namespace Tests
             }
         }
 
-        // Sends one request in the wire format; gives the reply's string, or null where the service closed the connection.
-        static string Request(int code, string text)
+        // Sends one request in the wire format, its first split bytes apart from the rest;
+        // gives the reply's string, or null where the service closed the connection.
+        static string Request(int code, string text, int split = 0)
         {
             using (TcpClient client = new TcpClient("127.0.0.1", 50238))
             using (MemoryStream message = new MemoryStream())
@@ -38,7 +40,9 @@ namespace Tests
                 writer.Write(text);
                 message.Position = 0;
                 writer.Write((int)message.Length);
-                client.GetStream().Write(message.ToArray(), 0, (int)message.Length);
+                client.GetStream().Write(message.ToArray(), 0, split);
+                Thread.Sleep(split == 0 ? 0 : 200);
+                client.GetStream().Write(message.ToArray(), split, (int)message.Length - split);
 
                 BinaryReader reader = new BinaryReader(client.GetStream());
                 try
@@ -60,6 +64,7 @@ namespace Tests
         public void PingAnswersOK()
         {
             Assert.Equal("OK", Request(0, ""));
+            Assert.Equal("OK", Request(0, "", 10));
         }
 
         [Fact]

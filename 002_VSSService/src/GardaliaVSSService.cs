@@ -51,7 +51,18 @@ namespace VSSService
 			catch (Exception ex)
 			{
 			    EventLog.WriteEntry(ex.ToString(), EventLogEntryType.Error);
+				throw;
 			}
+		}
+
+		protected override void OnPause()
+		{
+			listener.Stop();
+		}
+
+		protected override void OnContinue()
+		{
+			OnStart(new string[0]);
 		}
 
 		public void StopService()

@@ -129,13 +129,10 @@ namespace VSSService
 		{
 			try
 			{
-				// Reset offset
-				data.RequestOffset = 0;
-
-				// Setup for receipt
+				// Setup for receipt, after what has come of the request so far
 				if (data.Connection != null)
 				{
-					data.Connection.BeginReceive(data.RequestData, data.RequestOffset, data.RequestData.Length, SocketFlags.None, EndReceive, data);
+					data.Connection.BeginReceive(data.RequestData, data.RequestOffset, data.RequestData.Length - data.RequestOffset, SocketFlags.None, EndReceive, data);
 				}
 
 				// Setup timeout
@@ -232,6 +229,9 @@ namespace VSSService
 						command = BinaryReader.ReadString();
 					}
 				}
+
+				// Reset offset
+				data.RequestOffset = 0;
 
 				Trace.WriteLineIf(LDTraceSwitch.GlobalSwitch.TraceVerbose, string.Format("Processing MessageCode {0} from {1}", Code, ((IPEndPoint)data.Connection.RemoteEndPoint).Address));
 
